@@ -15,7 +15,7 @@ using Microsoft.Extensions.DependencyInjection;
 
 namespace Zalvotia.Ics.MixingValveAuth.Datas
 {
-    public class MixingValveAuthDataAppService(
+    public partial class MixingValveAuthDataAppService(
         IMixingValveAuthClientRepository clientRepository) :
         MixingValveAuthAppService, IMixingValveAuthDataAppService
     {

@@ -71,7 +71,15 @@ namespace Zalvotia.Ics.MixingValveAuth.Infos
 
         public virtual async Task CommandAsync(Guid id, MixingValueAuthCommand command)
         {
-
+            // Each door of the client gets the command through the door command, which checks,
+            // sends and records it.
+            var doorAppService = LazyServiceProvider.GetRequiredService<MixingValveAuthClientDoorAppService>();
+            var doorRepository = LazyServiceProvider.GetRequiredService<IMixingValveAuthClientDoorRepository>();
+            var doors = await doorRepository.AsyncExecuter.ToListAsync((await doorRepository.GetQueryableAsync()).Where(x => x.ClientId == id));
+            foreach (var door in doors)
+            {
+                await doorAppService.CommandAsync(door.Id, command);
+            }
         }
 
         public virtual async Task<Dictionary<Guid, MixingValueAuthCurrentCto>> GetStateAsync()

@@ -5,6 +5,7 @@ using Zalvotia.Ics.MixingValveAuth.Datas.Ctos;
 using Zalvotia.Ics.MixingValveAuth.Enums;
 using Zalvotia.Ics.MixingValveAuth.Infos;
 using Zalvotia.Ics.MixingValveAuth.Infos.Dtos;
+using Zalvotia.Ics.MixingValveAuth.Records;
 using Zalvotia.Ics.MixingValveAuth.Records.Ctos;
 using Zalvotia.Ics.MixingValveAuth.Records.Dtos;
 using Microsoft.Extensions.Caching.Distributed;
@@ -17,16 +18,11 @@ using Volo.Abp.Json;
 using Volo.Abp.MultiTenancy;
 using Volo.Abp.ObjectMapping;
 
-namespace Zalvotia.Ics.MixingValveAuth.Records;
+namespace Zalvotia.Ics.MixingValveAuth.Datas;
 
-public class MixingValveAuthDataAppService : MixingValveAuthAppService, IMixingValveAuthDataAppService
+public partial class MixingValveAuthDataAppService : MixingValveAuthAppService, IMixingValveAuthDataAppService
 {
-    protected IJsonSerializer JsonSerializer => LazyServiceProvider.GetRequiredService<IJsonSerializer>();
     protected IDistributedCache<MixingValueAuthCurrentCto> CurrentCache => LazyServiceProvider.GetRequiredService<IDistributedCache<MixingValueAuthCurrentCto>>();
-
-    protected IMixingValveAuthClientRepository ClientRepository => LazyServiceProvider.GetRequiredService<IMixingValveAuthClientRepository>();
-    protected IMixingValveAuthClientCardRepository CardRepository => LazyServiceProvider.GetRequiredService<IMixingValveAuthClientCardRepository>();
-    protected IMixingValveAuthRecordRepository RecordRepository => LazyServiceProvider.GetRequiredService<IMixingValveAuthRecordRepository>();
 
     public virtual async Task<bool> AuthAsync(string deviceNo, string cardNo)
     {
@@ -36,7 +32,7 @@ public class MixingValveAuthDataAppService : MixingValveAuthAppService, IMixingV
         using (CurrentTenant.Change(client.TenantId))
         {
             // 查下属卡
-            var card = await CardRepository.FirstOrDefaultAsync(_=>_.ClientId == client.Id && _.Code == cardNo);
+            var card = await CardRepository.FirstOrDefaultAsync(_=>_.Door!.ClientId == client.Id && _.Code == cardNo);
             if (card == null)
             {
                 Logger.LogError("cardNo={0} not found!", cardNo);
@@ -49,7 +45,7 @@ public class MixingValveAuthDataAppService : MixingValveAuthAppService, IMixingV
                     new CreateMixingValveAuthRecordDto()
                     {
                         Code = deviceNo,
-                        ClientId = client.Id,
+                        DoorId = card.DoorId,
                         CardNo = cardNo,
                         CardId = card.Id,
                         RecordType = MixingValueAuthRecordType.AuthSwipeCard,
@@ -160,33 +156,5 @@ public class MixingValveAuthDataAppService : MixingValveAuthAppService, IMixingV
                 AbsoluteExpirationRelativeToNow = TimeSpan.FromDays(30) // Set cache expiration time
             });
         }
-    }
-    
-    public virtual async Task<MixingValveAuthClient> GetClientEntityAsync(string deviceNo)
-    {
-        var client = await ClientRepository.GetCacheAsync(deviceNo);
-        if (client == null)
-            throw new UserFriendlyException("设备号不存在：" + deviceNo);
-        return client;
-    }
-
-    public virtual async Task<MixingValveAuthClientDto> GetClientAsync(string deviceNo)
-    {
-        var client = await GetClientEntityAsync(deviceNo);
-        return MapToDto(client);
-    }
-
-    public virtual async Task<MixingValveAuthClientDto> GetClientAsync(Guid clientId)
-    {
-        using (DataFilter.Disable<IMultiTenant>())
-        {
-            var cltObj = await ClientRepository.GetAsync(clientId);
-            return MapToDto(cltObj);
-        }
-    }
-    
-    protected virtual MixingValveAuthClientDto MapToDto(MixingValveAuthClient entity)
-    {
-        return ObjectMapper.Map<MixingValveAuthClient, MixingValveAuthClientDto>(entity);
     }
 }

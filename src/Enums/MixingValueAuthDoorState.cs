@@ -1,0 +1,10 @@
+namespace Zalvotia.Ics.MixingValveAuth.Enums;
+
+/// <summary>
+/// 门状态
+/// </summary>
+public enum MixingValueAuthDoorState
+{
+    Opened,
+    Closed
+}

@@ -1,0 +1,10 @@
+namespace Zalvotia.Ics.MixingValveAuth.Enums;
+
+/// <summary>
+/// 记录类型
+/// </summary>
+public enum MixingValueAuthRecordType
+{
+    Remote,
+    AuthSwipeCard
+}

@@ -1,0 +1,7 @@
+using Volo.Abp.Application.Services;
+
+namespace Zalvotia.Ics.MixingValveAuth.Infos;
+
+public interface IMixingValveAuthClientAppService : IApplicationService
+{
+}

@@ -1,0 +1,7 @@
+using Volo.Abp.Application.Services;
+
+namespace Zalvotia.Ics.MixingValveAuth.Records;
+
+public interface IMixingValveAuthRecordAppService : IApplicationService
+{
+}
