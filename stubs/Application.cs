@@ -4,7 +4,6 @@
 // each application service the container makes gets the lazy provider of the scope it is made in.
 // No permission system is rebuilt: the policy names are kept, not checked.
 using System.Linq.Dynamic.Core;
-using Microsoft.Extensions.Caching.Distributed;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Logging.Abstractions;

@@ -3,7 +3,6 @@
 // disabled data filters change for the calling flow until the returned handle is disposed.
 // Sign-in is not rebuilt: the current user is always anonymous.
 using System.Collections.Immutable;
-using Volo.Abp;
 using Volo.Abp.DependencyInjection;
 
 namespace Volo.Abp.MultiTenancy
