@@ -2,12 +2,14 @@
 // services and their transfer objects, with the members this project uses. The module also
 // registers what the other stand-ins need. There is no property injection without Autofac, so
 // each application service the container makes gets the lazy provider of the scope it is made in.
-// No permission system is rebuilt: the policy names are kept, not checked.
+// Policies are checked through the permission checker of Authorization.cs.
 using System.Linq.Dynamic.Core;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Logging.Abstractions;
 using Volo.Abp.Application.Dtos;
+using Volo.Abp.Authorization;
+using Volo.Abp.Authorization.Permissions;
 using Volo.Abp.Caching;
 using Volo.Abp.Data;
 using Volo.Abp.DependencyInjection;
@@ -101,6 +103,14 @@ namespace Volo.Abp.Application.Services
 
         protected ILogger Logger => LazyServiceProvider.LazyGetService<ILogger>(provider =>
             provider.GetService<ILoggerFactory>()?.CreateLogger(GetType().FullName!) ?? NullLogger.Instance);
+
+        protected virtual async Task CheckPolicyAsync(string? policyName)
+        {
+            if (!policyName.IsNullOrEmpty() && !await LazyServiceProvider.LazyGetRequiredService<IPermissionChecker>().IsGrantedAsync(policyName!))
+            {
+                throw new AbpAuthorizationException($"Authorization failed: {policyName} is not granted.");
+            }
+        }
     }
 
     public abstract class ReadOnlyAppService<TEntity, TEntityDto, TKey, TGetListInput>(IRepository<TEntity, TKey> repository)
@@ -116,11 +126,13 @@ namespace Volo.Abp.Application.Services
 
         public virtual async Task<TEntityDto> GetAsync(TKey id)
         {
+            await CheckPolicyAsync(GetPolicyName);
             return ObjectMapper.Map<TEntity, TEntityDto>(await Repository.GetAsync(id));
         }
 
         public virtual async Task<PagedResultDto<TEntityDto>> GetListAsync(TGetListInput input)
         {
+            await CheckPolicyAsync(GetListPolicyName);
             var query = await CreateFilteredQueryAsync(input);
             var totalCount = await Repository.AsyncExecuter.CountAsync(query);
             // Without a sorting the newest come first, as ABP sorts entities that have a creation time.
@@ -153,6 +165,7 @@ namespace Volo.Abp.Application.Services
 
         public virtual async Task<TEntityDto> CreateAsync(TCreateInput input)
         {
+            await CheckPolicyAsync(CreatePolicyName);
             var entity = ObjectMapper.Map<TCreateInput, TEntity>(input);
             await Repository.InsertAsync(entity, autoSave: true);
             return ObjectMapper.Map<TEntity, TEntityDto>(entity);
@@ -160,15 +173,17 @@ namespace Volo.Abp.Application.Services
 
         public virtual async Task<TEntityDto> UpdateAsync(TKey id, TUpdateInput input)
         {
+            await CheckPolicyAsync(UpdatePolicyName);
             var entity = await Repository.GetAsync(id);
             ObjectMapper.Map(input, entity);
             await Repository.UpdateAsync(entity, autoSave: true);
             return ObjectMapper.Map<TEntity, TEntityDto>(entity);
         }
 
-        public virtual Task DeleteAsync(TKey id)
+        public virtual async Task DeleteAsync(TKey id)
         {
-            return Repository.DeleteAsync(id, autoSave: true);
+            await CheckPolicyAsync(DeletePolicyName);
+            await Repository.DeleteAsync(id, autoSave: true);
         }
     }
 }

@@ -1,5 +1,6 @@
 using Microsoft.EntityFrameworkCore;
 using Volo.Abp;
+using Volo.Abp.Authorization;
 using Volo.Abp.Domain.Entities;
 using Xunit;
 using Zalvotia.Ics.MixingValveAuth.Datas.Etos;
@@ -98,13 +99,17 @@ public class InfoTests : MixingValveAuthTestBase
     }
 
     [Fact]
-    public async Task A_door_command_needs_an_online_door_and_only_open_is_recorded()
+    public async Task A_door_command_needs_the_permission_and_an_online_door_and_only_open_is_recorded()
     {
         var door = await CreateDoorAsync((await CreateClientAsync("D1")).Id, 1);
         Assert.Equal("Ics.Mva:10001", (await Assert.ThrowsAsync<BusinessException>(() => Doors.CommandAsync(door.Id, MixingValueAuthCommand.Open))).Code);
         Assert.Empty(Published);
 
         await Data.SetDoorStateAsync(door.Id, new() { IsOnline = true });
+        Denied.Add("MixingValveAuth.MixingValveAuthClientDoor.Command");
+        await Assert.ThrowsAsync<AbpAuthorizationException>(() => Doors.CommandAsync(door.Id, MixingValueAuthCommand.Open));
+        Assert.Empty(Published);
+        Denied.Clear();
         await Doors.CommandAsync(door.Id, MixingValueAuthCommand.Open);
         await Doors.CommandAsync(door.Id, MixingValueAuthCommand.Close);
         var commands = Published.Cast<MixingValueAuthCommandEto>();

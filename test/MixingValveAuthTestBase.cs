@@ -3,6 +3,7 @@ using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.DependencyInjection.Extensions;
 using Volo.Abp;
+using Volo.Abp.Authorization.Permissions;
 using Volo.Abp.EventBus.Distributed;
 using Volo.Abp.Modularity;
 using Volo.Abp.MultiTenancy;
@@ -22,6 +23,17 @@ public class MixingValveAuthTestModule : AbpModule
     public override void ConfigureServices(ServiceConfigurationContext context)
     {
         context.Services.Replace(ServiceDescriptor.Singleton<IDistributedEventBus, RecordingEventBus>());
+        context.Services.Replace(ServiceDescriptor.Singleton<IPermissionChecker, DenyingPermissionChecker>());
+    }
+}
+
+public class DenyingPermissionChecker : IPermissionChecker
+{
+    public HashSet<string> Denied { get; } = [];
+
+    public Task<bool> IsGrantedAsync(string name)
+    {
+        return Task.FromResult(!Denied.Contains(name));
     }
 }
 
@@ -47,6 +59,8 @@ public abstract class MixingValveAuthTestBase : IAsyncLifetime
     protected IAbpApplicationWithInternalServiceProvider Application { get; private set; } = null!;
 
     protected ICurrentTenant CurrentTenant => Application.ServiceProvider.GetRequiredService<ICurrentTenant>();
+
+    protected HashSet<string> Denied => ((DenyingPermissionChecker)Application.ServiceProvider.GetRequiredService<IPermissionChecker>()).Denied;
 
     protected List<object> Published => ((RecordingEventBus)Application.ServiceProvider.GetRequiredService<IDistributedEventBus>()).Published;
 

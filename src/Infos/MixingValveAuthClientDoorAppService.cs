@@ -44,6 +44,7 @@ public class MixingValveAuthClientDoorAppService : CrudAppService<
     protected override string CreatePolicyName { get; set; } = "MixingValveAuth.MixingValveAuthClientDoor.Create";
     protected override string UpdatePolicyName { get; set; } = "MixingValveAuth.MixingValveAuthClientDoor.Update";
     protected override string DeletePolicyName { get; set; } = "MixingValveAuth.MixingValveAuthClientDoor.Delete";
+    protected virtual string CommandPolicyName { get; set; } = "MixingValveAuth.MixingValveAuthClientDoor.Command";
 
     public MixingValveAuthClientDoorAppService(IMixingValveAuthClientDoorRepository repository) :base(repository)
     {
@@ -137,6 +138,7 @@ public class MixingValveAuthClientDoorAppService : CrudAppService<
     /// <exception cref="BusinessException"></exception>
     public virtual async Task CommandAsync(Guid id, MixingValueAuthCommand command)
     {
+        await CheckPolicyAsync(CommandPolicyName);
         var door = await _repository.GetAsync(id);
         var current = await GetCurrentCacheAsync(id);
         // Only a door whose cached state reports online may receive a command; a missing heartbeat
