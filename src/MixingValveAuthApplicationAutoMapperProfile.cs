@@ -19,7 +19,7 @@ public class MixingValveAuthApplicationAutoMapperProfile : Profile
         // Current is left unmapped here and must be filled by the caller; without Ignore the
         // validated configuration would fail on it.
         CreateMap<MixingValveAuthClient, MixingValveAuthClientDto>()
-            .ForMember(@_=>@_.Current,opts=>opts.Ignore());
+            .ForMember(x=>x.Current,opts=>opts.Ignore());
 
         // MemberList.Source validates only the source side, so every input field must land on the
         // entity while entity-only members may stay unmapped.
@@ -41,7 +41,7 @@ public class MixingValveAuthApplicationAutoMapperProfile : Profile
 
         // As with clients, Current on the door transfer object is filled outside the mapper.
         CreateMap<MixingValveAuthClientDoor, MixingValveAuthClientDoorDto>()
-            .ForMember(@_=>@_.Current,opts=>opts.Ignore());
+            .ForMember(x=>x.Current,opts=>opts.Ignore());
 
         CreateMap<CreateMixingValveAuthClientDoorDto, MixingValveAuthClientDoor>(MemberList.Source);
 

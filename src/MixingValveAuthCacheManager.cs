@@ -40,7 +40,7 @@ public class MixingValveAuthCacheManager : MixingValveAuthAppService
                 // The tenant filter is off so a client of any tenant is found by code alone.
                 using (DataFilter.Disable<IMultiTenant>())
                 {
-                    var entity = await ClientRepository.FirstOrDefaultAsync(@_ => @_.Code == code);
+                    var entity = await ClientRepository.FirstOrDefaultAsync(x => x.Code == code);
                     // A placeholder is cached for a missing code so repeated misses do not hit the
                     // repository; it stays until RemoveClientAsync clears that code.
                     return entity ?? MixingValveAuthClient.GetDefault(code);
@@ -102,7 +102,7 @@ public class MixingValveAuthCacheManager : MixingValveAuthAppService
             var val = await ClientDoorCache.GetOrAddAsync(cacheKey, async () => {
                 using (DataFilter.Disable<IMultiTenant>())
                 {
-                    var entity = await DoorRepository.FirstOrDefaultAsync(@_ => @_.ClientId == clientId && @_.Num == doorNum);
+                    var entity = await DoorRepository.FirstOrDefaultAsync(x => x.ClientId == clientId && x.Num == doorNum);
                     // An empty transfer object with ClientId Guid.Empty marks a missing door and
                     // is turned into null below.
                     return entity != null ? ObjectMapper.Map<MixingValveAuthClientDoor, MixingValveAuthClientDoorDto>(entity) : new MixingValveAuthClientDoorDto();

@@ -32,7 +32,7 @@ public partial class MixingValveAuthDataAppService : MixingValveAuthAppService, 
         using (CurrentTenant.Change(client.TenantId))
         {
             // 查下属卡
-            var card = await CardRepository.FirstOrDefaultAsync(_=>_.Door!.ClientId == client.Id && _.Code == cardNo);
+            var card = await CardRepository.FirstOrDefaultAsync(x=>x.Door!.ClientId == client.Id && x.Code == cardNo);
             if (card == null)
             {
                 Logger.LogError("cardNo={0} not found!", cardNo);
@@ -74,8 +74,8 @@ public partial class MixingValveAuthDataAppService : MixingValveAuthAppService, 
         
         var client = await GetClientEntityAsync(deviceNo);
         // 检查&上报刷卡记录
-        var cuurentCto = await GetCurrentCacheAsync(deviceNo);
-        if (cuurentCto != null && cuurentCto.CurrentRecord != null)
+        var currentCto = await GetCurrentCacheAsync(deviceNo);
+        if (currentCto != null && currentCto.CurrentRecord != null)
         {
             try
             {
@@ -83,34 +83,34 @@ public partial class MixingValveAuthDataAppService : MixingValveAuthAppService, 
                 {
                     // 开门：只有 “记录已存在，但记录未报告开门” 情况下才需要反馈，其他情况的开门状态都忽略就行了。
                     if (doorState == MixingValueAuthDoorState.Opened
-                        && !cuurentCto.CurrentRecord.IsOpened)
+                        && !currentCto.CurrentRecord.IsOpened)
                     {
                         // 只处理30秒内创建的记录
-                        if (cuurentCto.CurrentRecord.CreationTime.AddSeconds(30) > DateTime.Now)
+                        if (currentCto.CurrentRecord.CreationTime.AddSeconds(30) > DateTime.Now)
                         {
-                            var rec = await RecordRepository.GetAsync(cuurentCto.CurrentRecord.Id);
+                            var rec = await RecordRepository.GetAsync(currentCto.CurrentRecord.Id);
                             // 记录开门时间 
                             rec.IsOpened = true;
                             rec.OpenTime = DateTime.Now;
                             rec = await RecordRepository.UpdateAsync(rec, autoSave: true);
-                            cuurentCto.CurrentRecord = ObjectMapper.Map<MixingValveAuthRecord, MixingValveAuthRecordCto>(rec);
+                            currentCto.CurrentRecord = ObjectMapper.Map<MixingValveAuthRecord, MixingValveAuthRecordCto>(rec);
                         }
                     }
                     // 关门
                     else if (doorState == MixingValueAuthDoorState.Closed
-                             && cuurentCto.CurrentRecord.IsOpened 
-                             && !cuurentCto.CurrentRecord.IsClosed)
+                             && currentCto.CurrentRecord.IsOpened 
+                             && !currentCto.CurrentRecord.IsClosed)
                     {
                         // 判断会话保持3小时
-                        if (cuurentCto.CurrentRecord.CreationTime.AddHours(3) > DateTime.Now)
+                        if (currentCto.CurrentRecord.CreationTime.AddHours(3) > DateTime.Now)
                         {
                             // 触发写库
-                            var rec = await RecordRepository.GetAsync(cuurentCto.CurrentRecord.Id);
+                            var rec = await RecordRepository.GetAsync(currentCto.CurrentRecord.Id);
                             rec.IsClosed = true;
                             rec.ClosedTime = DateTime.Now;
                             rec.OpenSeconds = Convert.ToInt32( (rec.ClosedTime.Value-rec.OpenTime.Value).TotalSeconds );
                             rec = await RecordRepository.UpdateAsync(rec, autoSave: true);
-                            cuurentCto.CurrentRecord = ObjectMapper.Map<MixingValveAuthRecord, MixingValveAuthRecordCto>(rec);
+                            currentCto.CurrentRecord = ObjectMapper.Map<MixingValveAuthRecord, MixingValveAuthRecordCto>(rec);
                         }
                     }
                 
@@ -122,18 +122,18 @@ public partial class MixingValveAuthDataAppService : MixingValveAuthAppService, 
             }
         }
 
-        if( cuurentCto == null )
+        if( currentCto == null )
         {
             // 设置默认值
-            cuurentCto = new MixingValueAuthCurrentCto()
+            currentCto = new MixingValueAuthCurrentCto()
             {
             };
         }
         
         // 更新缓存
-        cuurentCto.BeatHeartTime = DateTime.Now;
-        cuurentCto.DoorState = doorState;
-        await SetCurrentCacheAsync(deviceNo, cuurentCto);
+        currentCto.BeatHeartTime = DateTime.Now;
+        currentCto.DoorState = doorState;
+        await SetCurrentCacheAsync(deviceNo, currentCto);
         
         // 返回
         return client.Version;

@@ -122,8 +122,8 @@ namespace Zalvotia.Ics.MixingValveAuth.Datas
         /// <returns></returns>
         public virtual async Task<MixingValveAuthClientDto> GetClientAsync(string deviceNo)
         {
-            var by = await GetClientEntityAsync(deviceNo);
-            return MapToDto(by);
+            var client = await GetClientEntityAsync(deviceNo);
+            return MapToDto(client);
         }
 
         /// <summary>
@@ -135,8 +135,8 @@ namespace Zalvotia.Ics.MixingValveAuth.Datas
             // Turning off the multi-tenant filter lets a device from any tenant be found by id;
             // the filter comes back on when the scope ends at method exit.
             using var _ = DataFilter.Disable<IMultiTenant>();
-            var by = await ClientRepository.GetAsync(clientId);
-            return MapToDto(by);
+            var client = await ClientRepository.GetAsync(clientId);
+            return MapToDto(client);
         }
 
         /// <summary>

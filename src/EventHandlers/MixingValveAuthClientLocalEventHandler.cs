@@ -45,7 +45,7 @@ public class MixingValveAuthClientLocalEventHandler :
         using (DataFilter.Disable<IMultiTenant>())
         {
             var query =  (await ClientRepository.GetQueryableAsync())
-                .Where(@_ => @_.Id != entity.Id && @_.Code == entity.Code);
+                .Where(x => x.Id != entity.Id && x.Code == entity.Code);
             if (await ClientRepository.AsyncExecuter.AnyAsync(query))
             {
                 // Throwing here fails the unit of work, so the change that raised this event is

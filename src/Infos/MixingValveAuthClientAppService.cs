@@ -63,9 +63,9 @@ namespace Zalvotia.Ics.MixingValveAuth.Infos
         {
             // Loads every device without paging or filtering; each one costs a separate cache read
             // in the mapping step.
-            var basic = await Repository.GetListAsync();
+            var clients = await Repository.GetListAsync();
             return new ListResultDto<MixingValveAuthClientDto>(
-                await MapToGetListOutputDtosAsync(basic)
+                await MapToGetListOutputDtosAsync(clients)
             );
         }
 
@@ -89,11 +89,11 @@ namespace Zalvotia.Ics.MixingValveAuth.Infos
 
             var states = new Dictionary<Guid, MixingValueAuthCurrentCto>();
 
-            foreach (var state in all.Items)
+            foreach (var dto in all.Items)
             {
                 // Add throws on a duplicate key; ids come from the repository, so each device
                 // appears once.
-                states.Add(state.Id, state.Current);
+                states.Add(dto.Id, dto.Current);
 
             }
 

@@ -103,15 +103,15 @@ public class MixingValveAuthClientDoorAppService : CrudAppService<
     {
         
         var list = await GetAllAsync();
-        var list2 = new Dictionary<Guid, MixingValueAuthDoorCurrentCto>();
+        var states = new Dictionary<Guid, MixingValueAuthDoorCurrentCto>();
         foreach (var dto in list.Items)
         {
             // Add throws on a duplicate key; ids come from distinct entities, so each door appears
             // once. Current may be null for doors without a client.
-            list2.Add(dto.Id,dto.Current);
+            states.Add(dto.Id,dto.Current);
         }
 
-        return list2;
+        return states;
     }
     
     
